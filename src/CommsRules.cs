@@ -89,7 +89,7 @@ internal static class CommsRules
     {
         // Static follows the voice audibility rules, with speaker alive and radio use taken as
         // true.
-        return receivedVoice && (kind == UnitKind.Speaker
+        return receivedVoice && (kind == UnitKind.Intercom
             ? CanHearIntercom(listenerAlive, insideFactory, true, active)
             : kind == UnitKind.Receiver && CanHearReceiver(listenerAlive, insideFactory, active, true, true, receiverDistance));
     }
@@ -117,16 +117,16 @@ internal readonly struct SignalProfile
         strength = float.IsNaN(strength) ? 0f : Math.Max(0f, Math.Min(1f, strength));
         // At full strength a speaker reaches 3300/500 Hz and 0.20 distortion, a receiver 2300/700
         // Hz and 0.36.
-        LowPass = 4000f - strength * (kind == UnitKind.Speaker ? 700f : 1700f);
-        HighPass = 300f + strength * (kind == UnitKind.Speaker ? 200f : 400f);
-        Distortion = strength * (kind == UnitKind.Speaker ? 0.20f : 0.36f);
+        LowPass = 4000f - strength * (kind == UnitKind.Intercom ? 700f : 1700f);
+        HighPass = 300f + strength * (kind == UnitKind.Intercom ? 200f : 400f);
+        Distortion = strength * (kind == UnitKind.Intercom ? 0.20f : 0.36f);
         // Interference sets limits the band and distortion cannot be better than, so it can only
         // degrade the signal.
         if (apparatusInterference)
         {
-            LowPass = Math.Min(LowPass, kind == UnitKind.Speaker ? 2200f : 1800f);
-            HighPass = Math.Max(HighPass, kind == UnitKind.Speaker ? 600f : 700f);
-            Distortion = Math.Max(Distortion, kind == UnitKind.Speaker ? 0.35f : 0.45f);
+            LowPass = Math.Min(LowPass, kind == UnitKind.Intercom ? 2200f : 1800f);
+            HighPass = Math.Max(HighPass, kind == UnitKind.Intercom ? 600f : 700f);
+            Distortion = Math.Max(Distortion, kind == UnitKind.Intercom ? 0.35f : 0.45f);
         }
     }
 }
@@ -206,6 +206,17 @@ internal sealed class UnitState
         // ended.
         return Speaker != CommsRules.Nobody && (!valid || now >= Expires) && End(Speaker);
     }
+}
+
+/// <summary>
+/// An intercom is Off with no speaker, Starting while the chime plays, and Live once voice is
+/// carried.
+/// </summary>
+internal enum IntercomPhase
+{
+    Off,
+    Starting,
+    Live
 }
 
 internal sealed class StartupGate

@@ -7,6 +7,18 @@ using Unity.Netcode;
 
 namespace ShipComms
 {
+    /// <summary>
+    /// Requests a client sends the host; sent as a byte, so the values must stay 0 to 4.
+    /// </summary>
+    internal enum Command : byte
+    {
+        Snapshot = 0,
+        Begin = 1,
+        Heartbeat = 2,
+        End = 3,
+        Power = 4
+    }
+
     public sealed class CommsRuntime : MonoBehaviour
     {
         const string RequestMessage = "torvilix.shipcomms.request.v2";
@@ -140,7 +152,7 @@ namespace ShipComms
                     if (unit == null || !unit.Available) continue;
                     var state = MutableState(unit.Id);
                     // A speaker who left, died or moved out of range loses the mic here.
-                    if (unit.Kind == UnitKind.Speaker && state.Expire(ServerClock, CanUse(Player(state.Speaker), unit)))
+                    if (unit.Kind == UnitKind.Intercom && state.Expire(ServerClock, CanUse(Player(state.Speaker), unit)))
                         changed = true;
                 }
                 foreach (var pair in states)
@@ -262,7 +274,7 @@ namespace ShipComms
             // their own session.
             if (command == Command.End)
             {
-                if (unit.Kind == UnitKind.Speaker && state.End(sender))
+                if (unit.Kind == UnitKind.Intercom && state.End(sender))
                     Broadcast();
                 return;
             }
@@ -273,7 +285,7 @@ namespace ShipComms
                 Broadcast();
                 return;
             }
-            if (unit.Kind != UnitKind.Speaker || command != Command.Begin && command != Command.Heartbeat) return;
+            if (unit.Kind != UnitKind.Intercom || command != Command.Begin && command != Command.Heartbeat) return;
             // Heartbeats never take a free mic; only Begin can.
             if (command == Command.Heartbeat && state.Speaker != sender) return;
             var startedBySender = state.Speaker != sender;

@@ -259,3 +259,13 @@ public sealed class CommsUnit : MonoBehaviour
         }
     }
 }
+
+/// <summary>
+/// The device a unit or store item stands for; only the intercom and the receiver have furniture.
+/// </summary>
+internal enum UnitKind
+{
+    Intercom,
+    Receiver,
+    AuxiliaryPower
+}
