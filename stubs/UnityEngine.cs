@@ -122,6 +122,7 @@ public class Component : Object
 {
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject.transform;
+    public new string name { get => gameObject.name; set => gameObject.name = value; }
     public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => transform.Walk(includeInactive).SelectMany(o => o.components).OfType<T>().FirstOrDefault();
@@ -363,7 +364,6 @@ public static class Engine
             {
                 if (c is Transform) continue;
                 var to = (Component)Activator.CreateInstance(c.GetType(), true);
-                to.name = c.name;
                 copy.Attach(to);
                 map[c] = to;
                 copies.Add((c, to));
