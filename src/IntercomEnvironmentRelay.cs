@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using GameNetcodeStuff;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ShipComms;
@@ -258,6 +259,24 @@ internal sealed class IntercomEnvironmentRelay : MonoBehaviour
         {
             unit.AmbientAudible = false;
             unit.AudibleUntil = 0f;
+        }
+    }
+}
+
+// Hands every one-shot the game plays to the relay of each intercom, which checks the rest itself.
+[HarmonyPatch(typeof(AudioSource), nameof(AudioSource.PlayOneShot), typeof(AudioClip), typeof(float))]
+internal static class OneShotRelayPatch
+{
+    [HarmonyPostfix]
+    internal static void Postfix(AudioSource __instance, AudioClip clip, float volumeScale)
+    {
+        foreach (CommsUnit unit in CommsRuntime.Units)
+        {
+            IntercomEnvironmentRelay relay = unit != null && unit.Kind == UnitKind.Intercom ? unit.GetComponent<IntercomEnvironmentRelay>() : null;
+            if (relay != null)
+            {
+                relay.RelayOneShot(__instance, clip, volumeScale);
+            }
         }
     }
 }

@@ -52,4 +52,22 @@ public class SignalTests
         Engine.Run(0.25f);
         Assert.Null(Object.FindObjectsOfType<AudioSource>().FirstOrDefault(s => s.name == "Intercom nearby world audio"));
     }
+
+    [Fact]
+    public void AOneShotNearTheMicrophoneIsRelayedInsideAndOneFarAwayIsNot()
+    {
+        var scene = new Scene();
+        scene.Local.isInsideFactory = true;
+        scene.RemoteLive(chime: false);
+        var near = Scene.Sound(scene.Intercom.MicrophonePosition + Vector3.forward * 2.5f, play: false);
+        var far = Scene.Sound(scene.Intercom.MicrophonePosition + Vector3.forward * 5f, play: false);
+        far.PlayOneShot(far.clip);
+        Assert.DoesNotContain(Object.FindObjectsOfType<AudioSource>(), s => s.name == "Intercom world one-shots");
+        near.PlayOneShot(near.clip, 0.8f);
+        var output = Object.FindObjectsOfType<AudioSource>().Single(s => s.name == "Intercom world one-shots");
+        // Pickup 0.5 at 2.5 m of the 4 m range, times the one-shot's 0.8.
+        Assert.Equal((near.clip, 0.4f), output.oneShots.Single());
+        Assert.Equal(0.9f * 0.65f, output.volume, 4);
+        Assert.Equal(3510f, output.GetComponent<AudioLowPassFilter>().cutoffFrequency, 1);
+    }
 }
