@@ -50,7 +50,7 @@ internal sealed class Scene
         Engine.Step();
     }
 
-    private static PlayerControllerB Player(string name, ulong client, Vector3 position)
+    internal static PlayerControllerB Player(string name, ulong client, Vector3 position)
     {
         var player = new GameObject(name).AddComponent<PlayerControllerB>();
         player.transform.position = position;

@@ -33,6 +33,30 @@ public class VoiceTests
         Assert.Null(audio.GetComponent<AudioDistortionFilter>());
     }
 
+    [Fact]
+    public void AVoiceNearTheMicrophoneIsCarriedAtItsPickupGainWithStaticAndEnemyNoiseInside()
+    {
+        var scene = new Scene();
+        scene.Round.StartGame();
+        scene.Local.isInsideFactory = true;
+        scene.Local.transform.position = new Vector3(40f, -100f, 0f);
+        var crew = Scene.Player("Crew", 2, scene.Intercom.MicrophonePosition + Vector3.forward * 2.5f);
+        scene.Round.allPlayerScripts = new[] { scene.Local, scene.Remote, crew };
+        var voice = Scene.Voice(crew);
+        scene.RemoteLive(chime: false);
+        // Pickup 0.5 at 2.5 m of the 4 m range.
+        Assert.Equal(0.9f * 0.5f, voice.volume, 4);
+        Assert.Contains((scene.Local.transform.position, CommsRules.NoiseId), RoundManager.Instance.noises.Select(n => (n.position, n.noiseID)));
+        var noise = Object.FindObjectsOfType<AudioSource>().Single(s => s.name == "Communication static");
+        Assert.True(noise.isPlaying);
+        Assert.Equal(0f, noise.spatialBlend);
+
+        crew.transform.position += Vector3.forward * 2f;
+        Engine.Run(0.04f);
+        Assert.Equal(1f, voice.volume);
+        Assert.False(noise.isPlaying);
+    }
+
     private static Scene RadioScene(out Dissonance.RemoteVoicePlayerState voice)
     {
         var scene = new Scene();
