@@ -115,7 +115,7 @@ internal readonly struct SignalProfile
     {
         // NaN counts as zero strength; other values are held to 0..1.
         strength = float.IsNaN(strength) ? 0f : Math.Max(0f, Math.Min(1f, strength));
-        // At full strength a speaker reaches 3300/500 Hz and 0.20 distortion, a receiver 2300/700
+        // At full strength an intercom reaches 3300/500 Hz and 0.20 distortion, a receiver 2300/700
         // Hz and 0.36.
         LowPass = 4000f - strength * (kind == UnitKind.Intercom ? 700f : 1700f);
         HighPass = 300f + strength * (kind == UnitKind.Intercom ? 200f : 400f);
