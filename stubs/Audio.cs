@@ -13,9 +13,7 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         private float[] data;
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
+        private int samples, channels, frequency;
         public float length => (float)samples / frequency;
         public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
 
@@ -25,12 +23,6 @@ namespace UnityEngine
         public bool SetData(float[] values, int offsetSamples)
         {
             Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }
@@ -92,7 +84,7 @@ namespace UnityEngine
 
     public sealed class AudioHighPassFilter : Behaviour
     {
-        public float cutoffFrequency = 5000f, highpassResonanceQ = 1f;
+        public float cutoffFrequency = 5000f;
     }
 
     public sealed class AudioDistortionFilter : Behaviour

@@ -22,15 +22,12 @@ namespace BepInEx
     public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; } = DependencyFlags.HardDependency;
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { this.DependencyGUID = DependencyGUID; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -42,8 +39,6 @@ namespace BepInEx
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile();
         }
-
-        public PluginInfo Info => Bootstrap.Chainloader.PluginInfos[GetType().GetCustomAttribute<BepInPlugin>().GUID];
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -66,7 +61,7 @@ namespace BepInEx.Bootstrap
             foreach (var type in types)
             {
                 var metadata = type.GetCustomAttribute<BepInPlugin>();
-                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
+                PluginInfos[metadata.GUID] = new PluginInfo();
             }
             foreach (var type in types)
             {
@@ -82,9 +77,9 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        private readonly string source;
+        public ManualLogSource(string sourceName) { source = sourceName; }
+        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{source,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
@@ -100,30 +95,25 @@ namespace BepInEx.Configuration
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
-        public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+        private readonly T min, max;
+        public AcceptableValueRange(T minValue, T maxValue) { min = minValue; max = maxValue; }
+        public override object Clamp(object value) => min.CompareTo(value) > 0 ? min : max.CompareTo(value) < 0 ? max : value;
     }
 
     public sealed class ConfigDescription
     {
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { AcceptableValues = acceptableValues; }
     }
 
     public abstract class ConfigEntryBase
     {
-        public string Section { get; internal set; }
-        public string Key { get; internal set; }
         public ConfigDescription Description { get; internal set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public T DefaultValue { get; internal set; }
 
         public T Value
         {
@@ -136,7 +126,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigFile
     {
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-            => new() { Section = section, Key = key, Description = configDescription, DefaultValue = defaultValue, Value = defaultValue };
+            => new() { Description = configDescription, Value = defaultValue };
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -7,15 +7,12 @@ namespace Dissonance
 {
     public interface IDissonancePlayer
     {
-        string PlayerId { get; }
         Vector3 Position { get; }
-        Quaternion Rotation { get; }
         bool IsTracking { get; }
     }
 
     public abstract class VoicePlayerState
     {
-        public abstract string Name { get; }
         public abstract bool IsSpeaking { get; }
         public abstract float Amplitude { get; }
         public abstract float Volume { get; set; }
@@ -25,11 +22,9 @@ namespace Dissonance
     /// <summary>A remote player's voice as Dissonance reports it; the host sets what it says.</summary>
     public sealed class RemoteVoicePlayerState : VoicePlayerState
     {
-        public string name;
         public bool speaking;
         public float amplitude, volume = 1f;
         public IDissonancePlayer tracker;
-        public override string Name => name;
         public override bool IsSpeaking => speaking;
         public override float Amplitude => amplitude;
         public override float Volume { get => volume; set => volume = value; }
@@ -41,9 +36,7 @@ namespace Dissonance
     {
         private readonly Transform target;
         public TransformTracker(Transform target) { this.target = target; }
-        public string PlayerId => target.gameObject.name;
         public Vector3 Position => target.position;
-        public Quaternion Rotation => target.rotation;
         public bool IsTracking => target != null;
     }
 

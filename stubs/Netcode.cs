@@ -22,10 +22,7 @@ namespace Unity.Netcode
         public double Time;
     }
 
-    public sealed class NetworkClient
-    {
-        public ulong ClientId;
-    }
+    public sealed class NetworkClient { }
 
     public sealed class NetworkManager
     {
@@ -42,7 +39,7 @@ namespace Unity.Netcode
         public static NetworkManager StartHost(params ulong[] otherClients)
         {
             Singleton = new NetworkManager { IsListening = true, IsServer = true, LocalClientId = ServerClientId };
-            foreach (var id in otherClients.Prepend(ServerClientId)) Singleton.ConnectedClients[id] = new NetworkClient { ClientId = id };
+            foreach (var id in otherClients.Prepend(ServerClientId)) Singleton.ConnectedClients[id] = new NetworkClient();
             return Singleton;
         }
 
@@ -136,6 +133,5 @@ namespace Unity.Netcode
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
     }
 }

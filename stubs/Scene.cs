@@ -50,13 +50,12 @@ namespace UnityEngine
 
     public sealed class Material : Object
     {
-        public readonly Shader shader;
+        private readonly Shader shader;
         private readonly Dictionary<string, object> values = new();
         private readonly HashSet<string> keywords = new();
         public Material(Shader shader) { this.shader = shader; }
         public bool HasProperty(string property) => shader.properties.Contains(property);
         public void SetColor(string property, Color color) => values[property] = color;
-        public Color GetColor(string property) => values.TryGetValue(property, out var c) ? (Color)c : default;
         public void SetFloat(string property, float value) => values[property] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
     }
@@ -73,7 +72,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> listeners = new();
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public void Invoke(T0 arg0) { foreach (var call in listeners.ToList()) call(arg0); }
     }
 }
@@ -83,7 +81,6 @@ namespace UnityEngine.InputSystem
     public sealed class InputAction
     {
         private bool pressed;
-        public string name { get; internal set; }
         public bool IsPressed() => pressed;
         /// <summary>Holds or releases the bound control, as a player would.</summary>
         public void SetPressed(bool value) => pressed = value;
@@ -96,7 +93,7 @@ namespace UnityEngine.InputSystem
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
             if (!actions.TryGetValue(actionNameOrId, out var action))
-                actions[actionNameOrId] = action = new InputAction { name = actionNameOrId };
+                actions[actionNameOrId] = action = new InputAction();
             return action;
         }
     }

@@ -13,7 +13,7 @@ public sealed class SerializeField : Attribute { }
 
 public enum HideFlags { None = 0 }
 
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube }
+public enum PrimitiveType { Sphere, Cylinder, Cube }
 
 public class Object
 {
@@ -61,8 +61,6 @@ public class GameObject : Object
     public string tag = "Untagged";
     public Transform transform { get; }
 
-    public GameObject() : this("New Game Object") { }
-
     public GameObject(string name)
     {
         this.name = name;
@@ -71,7 +69,6 @@ public class GameObject : Object
         Engine.objects.Add(this);
     }
 
-    public GameObject gameObject => this;
     public bool activeSelf => active;
     public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -123,7 +120,6 @@ public class Component : Object
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject.transform;
     public new string name { get => gameObject.name; set => gameObject.name = value; }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => transform.Walk(includeInactive).SelectMany(o => o.components).OfType<T>().FirstOrDefault();
 
@@ -234,7 +230,6 @@ public static class Resources
 public static class Time
 {
     public static float realtimeSinceStartup => (float)Engine.clock;
-    public static float time => (float)Engine.clock;
     public static float deltaTime { get; internal set; }
 }
 
@@ -245,7 +240,6 @@ public static class AudioSettings
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine(message);
     public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
 }
 
