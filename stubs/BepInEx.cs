@@ -82,7 +82,6 @@ namespace BepInEx.Logging
         private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{source,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
     }
 }
 
