@@ -34,6 +34,11 @@ internal static class DawnSaveCompatibility
     }
 
     /// <summary>
+    /// Harmony refuses a patch class with no target, so without DawnLib the class is skipped.
+    /// </summary>
+    private static bool Prepare() => TargetMethods().Any();
+
+    /// <summary>
     /// Swaps the first inStorage field load that feeds a conditional branch for a call to
     /// StoredOrPassivePower. The item reference already on the stack becomes the argument and a
     /// bool is left as before, so the branch is unchanged.
