@@ -79,7 +79,7 @@ public sealed class CommsUnit : MonoBehaviour
     /// <summary>
     /// Uses the same 1.2 scale factor as the nameplate offset.
     /// </summary>
-    internal Vector3 MicrophonePosition => transform.TransformPoint(new Vector3(-0.14f, 1.39f, 0.045f) * 1.2f);
+    internal Vector3 MicrophonePosition => transform.TransformPoint(new Vector3(-0.14f, 1.39f, 0.045f) * UnitModel.ModelScale);
 
     private void Awake()
     {
@@ -107,8 +107,8 @@ public sealed class CommsUnit : MonoBehaviour
 
         GameObject nameplate = new("Nameplate");
         nameplate.transform.SetParent(transform, false);
-        nameplate.transform.localPosition = new Vector3(0f, 0.69f, -0.232f) * 1.2f;
-        nameplate.transform.localScale = Vector3.one * 1.2f;
+        nameplate.transform.localPosition = new Vector3(0f, 0.69f, -0.232f) * UnitModel.ModelScale;
+        nameplate.transform.localScale = Vector3.one * UnitModel.ModelScale;
         var text = nameplate.AddComponent<TextMeshPro>();
         text.fontSize = 0.65f;
         text.enableAutoSizing = true;
@@ -176,7 +176,7 @@ public sealed class CommsUnit : MonoBehaviour
         }
         // An intercom is "on" as soon as someone holds it, even while still Starting. The light
         // then shows the starting material.
-        bool on = Kind == UnitKind.Receiver ? State.Powered : State.Speaker != ulong.MaxValue;
+        bool on = Kind == UnitKind.Receiver ? State.Powered : State.Speaker != CommsRules.Nobody;
         IntercomPhase phase = Kind == UnitKind.Intercom ? Phase : IntercomPhase.Off;
 
         Indicator.sharedMaterial = !on ? LightOff : phase == IntercomPhase.Starting ? LightStarting : LightOn;

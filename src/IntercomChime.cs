@@ -35,7 +35,7 @@ internal static class IntercomChime
             {
                 float[] samples = ChimeWaveform.Create();
                 // Mono at 48000 Hz, one frame per generated sample.
-                clip = AudioClip.Create("Ship Comms transmission start", samples.Length, 1, 48000, false);
+                clip = AudioClip.Create("Ship Comms transmission start", samples.Length, 1, ChimeWaveform.SampleRate, false);
                 clip.SetData(samples, 0);
             }
             // Every playback field is set again because the speaker source is shared with other
@@ -64,7 +64,7 @@ internal static class IntercomChime
             if (player != null && player.isPlayerControlled && !player.isPlayerDead
                 && player.isInsideFactory)
             {
-                RoundManager.Instance.PlayAudibleNoise(player.transform.position, 12f, 0.5f, 0, false, 18473);
+                RoundManager.Instance.PlayAudibleNoise(player.transform.position, 12f, 0.5f, 0, false, CommsRules.NoiseId);
             }
         }
     }

@@ -38,9 +38,9 @@ namespace ShipComms
         private void Awake()
         {
             Log = Logger;
-            IntercomCost = Config.Bind("Prices", "IntercomCost", 400, new ConfigDescription("Ship Intercom price in credits. Host value is used by the lobby. Restart after editing.", new AcceptableValueRange<int>(0, 100000)));
-            ReceiverCost = Config.Bind("Prices", "ReceiverCost", 100, new ConfigDescription("Radio Receiver price in credits. Host value is used by the lobby. Restart after editing.", new AcceptableValueRange<int>(0, 100000)));
-            AuxiliaryPowerCost = Config.Bind("Prices", "AuxiliaryPowerCost", 200, new ConfigDescription("Auxiliary Power Unit price in credits. Buying this passive upgrade protects both communication channels from apparatus interference; no model or placement is required. Host value is used by the lobby. Restart after editing.", new AcceptableValueRange<int>(0, 100000)));
+            IntercomCost = Config.Bind("Prices", "IntercomCost", CommsRules.DefaultIntercomCost, new ConfigDescription("Ship Intercom price in credits. Host value is used by the lobby. Restart after editing.", new AcceptableValueRange<int>(0, 100000)));
+            ReceiverCost = Config.Bind("Prices", "ReceiverCost", CommsRules.DefaultReceiverCost, new ConfigDescription("Radio Receiver price in credits. Host value is used by the lobby. Restart after editing.", new AcceptableValueRange<int>(0, 100000)));
+            AuxiliaryPowerCost = Config.Bind("Prices", "AuxiliaryPowerCost", CommsRules.DefaultAuxiliaryPowerCost, new ConfigDescription("Auxiliary Power Unit price in credits. Buying this passive upgrade protects both communication channels from apparatus interference; no model or placement is required. Host value is used by the lobby. Restart after editing.", new AcceptableValueRange<int>(0, 100000)));
             IntercomVolume = Config.Bind("Audio", "IntercomVolume", 0.9f, new ConfigDescription("Local listening volume for facility broadcasts. Does not change enemy hearing.", new AcceptableValueRange<float>(0, 1)));
             ReceiverVolume = Config.Bind("Audio", "ReceiverVolume", 0.9f, new ConfigDescription("Local listening volume for the receiver. Use its physical OFF button to silence it for enemies.", new AcceptableValueRange<float>(0, 1)));
             StartChimeEnabled = Config.Bind("Sound Effects", "IntercomStartChimeEnabled", true, "Host setting: play the 1.2-second PA startup tone before opening the intercom. Yellow means wait; green means live. The tone and its enemy noise occur only inside the facility. Disabling skips the tone and wait on the next press.");
@@ -64,7 +64,7 @@ namespace ShipComms
             harmony = new Harmony(Guid);
             harmony.PatchAll(typeof(Plugin).Assembly);
             gameObject.AddComponent<CommsRuntime>();
-            Log.LogInfo("Ship Comms 1.1.8 loaded: Ship Intercom, Radio Receiver, and Auxiliary Power Unit. All players need this mod.");
+            Log.LogInfo($"{Name} {Version} loaded: Ship Intercom, Radio Receiver, and Auxiliary Power Unit. All players need this mod.");
         }
 
         private void OnDestroy()
