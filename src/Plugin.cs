@@ -127,7 +127,7 @@ namespace ShipComms
     // Replays world sounds near a transmitting walkie-talkie through the receiver speaker.
     internal sealed class RadioEnvironmentRelay : MonoBehaviour
     {
-        private static readonly System.Reflection.FieldInfo replaySources = HarmonyLib.AccessTools.Field(typeof(WalkieTalkie), "audioSourcesToReplay");
+        private static readonly FieldInfo replaySources = AccessTools.Field(typeof(WalkieTalkie), "audioSourcesToReplay");
         private readonly Dictionary<AudioSource, AudioSource> outputs = new Dictionary<AudioSource, AudioSource>();
         private CommsUnit unit;
         private float nextUpdate;
@@ -156,7 +156,7 @@ namespace ShipComms
                 if (walkie == null || !walkie.isBeingUsed || !walkie.clientIsHoldingAndSpeakingIntoThis || walkie.playerHeldBy == null) continue;
                 // Comes back null if the private field is not a List<AudioSource>, and that walkie
                 // is then skipped.
-                var sources = replaySources.GetValue(walkie) as System.Collections.Generic.List<AudioSource>;
+                var sources = replaySources.GetValue(walkie) as List<AudioSource>;
                 if (sources == null) continue;
                 foreach (var source in sources)
                 {

@@ -102,8 +102,8 @@ internal static class UpgradeCatalog
             int cost = index == 0 ? HostIntercomCost
                 : index == 1 ? HostReceiverCost
                 : HostAuxiliaryPowerCost;
-            foreach (LethalLib.Modules.Unlockables.RegisteredUnlockable registered in
-                LethalLib.Modules.Unlockables.registeredUnlockables)
+            foreach (Unlockables.RegisteredUnlockable registered in
+                Unlockables.registeredUnlockables)
             {
                 if (ReferenceEquals(registered.unlockable, Items[index]))
                     registered.price = cost;

@@ -14,7 +14,7 @@ internal sealed class VoiceEffectState
     private readonly PlayerVoiceIngameSettings settings;
     internal readonly AudioSource Audio;
     internal readonly PlayerControllerB Player;
-    private readonly Dissonance.VoicePlayerState voice;
+    private readonly VoicePlayerState voice;
     private readonly float voiceVolume;
     private Vector3 nativePosition;
     internal bool SpatialChanged;
