@@ -257,9 +257,9 @@ namespace ShipComms
             if (network == null || !network.IsServer || !reader.TryBeginRead(10)) return;
             reader.ReadValueSafe(out byte commandValue);
             reader.ReadValueSafe(out ulong id);
-            reader.ReadValueSafe(out bool value);
+            reader.ReadValueSafe(out bool power);
             // Values above 4 are ignored as unknown commands.
-            if (commandValue <= 4) Handle(sender, (Command)commandValue, id, value);
+            if (commandValue <= 4) Handle(sender, (Command)commandValue, id, power);
         }
 
         static void Handle(ulong sender, Command command, ulong id, bool power)

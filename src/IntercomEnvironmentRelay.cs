@@ -124,8 +124,8 @@ internal sealed class IntercomEnvironmentRelay : MonoBehaviour
             return;
         }
 
-        bool remoteReceiver = LocalCanHear();
-        if (!remoteReceiver)
+        bool localCanHear = LocalCanHear();
+        if (!localCanHear)
         {
             StopPlayback();
         }
@@ -177,7 +177,7 @@ internal sealed class IntercomEnvironmentRelay : MonoBehaviour
         // Set whether or not the local player hears the relay.
         unit.AmbientAudible = active.Count > 0;
 
-        if (remoteReceiver)
+        if (localCanHear)
         {
             var stale = new List<AudioSource>();
             foreach (KeyValuePair<AudioSource, AudioSource> pair in outputs)
@@ -207,7 +207,7 @@ internal sealed class IntercomEnvironmentRelay : MonoBehaviour
 
                 // Restart when the clip changed or the output stopped, e.g. a non-looping clip ran
                 // out.
-                bool clipChanged = output.clip != source.clip || !output.isPlaying;
+                bool restart = output.clip != source.clip || !output.isPlaying;
                 output.clip = source.clip;
                 output.loop = source.loop;
                 output.pitch = source.pitch;
@@ -219,7 +219,7 @@ internal sealed class IntercomEnvironmentRelay : MonoBehaviour
                 // Start at the source's position, then resync only when the
                 // relayed output drifts by more than 0.2 seconds.
                 float phase = Mathf.Clamp(source.time, 0f, Mathf.Max(0f, source.clip.length - .001f));
-                if (clipChanged)
+                if (restart)
                 {
                     output.time = phase;
                     output.Play();

@@ -155,14 +155,14 @@ internal static class UnitModel
         bounds.tag = "PlaceableObject";
         BoxCollider placeable = bounds.AddComponent<BoxCollider>();
         placeable.size = new Vector3(0.66f, 0.96f, 0.5f);
-        PlaceableShipObject visualsPlacement = bounds.AddComponent<PlaceableShipObject>();
-        visualsPlacement.parentObject = parenter;
-        visualsPlacement.mainMesh = mesh.GetComponent<MeshFilter>();
-        visualsPlacement.mainTransform = root.transform;
-        visualsPlacement.placeObjectCollider = placeable;
-        visualsPlacement.yOffset = 0.48f * ModelScale;
-        visualsPlacement.AllowPlacementOnCounters = true;
-        visualsPlacement.AllowPlacementOnWalls = false;
+        PlaceableShipObject placement = bounds.AddComponent<PlaceableShipObject>();
+        placement.parentObject = parenter;
+        placement.mainMesh = mesh.GetComponent<MeshFilter>();
+        placement.mainTransform = root.transform;
+        placement.placeObjectCollider = placeable;
+        placement.yOffset = 0.48f * ModelScale;
+        placement.AllowPlacementOnCounters = true;
+        placement.AllowPlacementOnWalls = false;
 
         AudioSource worldVoice = bounds.AddComponent<AudioSource>();
         worldVoice.playOnAwake = false;
